@@ -180,7 +180,7 @@ namespace NorviZo.Core.Store
             if (string.Equals(theme, "dark", StringComparison.OrdinalIgnoreCase)) return "dark";
             if (string.Equals(theme, "win11", StringComparison.OrdinalIgnoreCase)) return "win11";
             if (string.Equals(theme, "mac", StringComparison.OrdinalIgnoreCase)) return "mac";
-            if (string.Equals(theme, "yongxin", StringComparison.OrdinalIgnoreCase)) return "yongxin";
+            if (string.Equals(theme, "tormedor", StringComparison.OrdinalIgnoreCase)) return "tormedor";
             return "light";
         }
 
