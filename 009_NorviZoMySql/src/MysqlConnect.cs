@@ -148,7 +148,7 @@ namespace NorviZo.MySql
                 // argument.
                 string args = "--defaults-extra-file=\"" + cnf + "\" " +
                               "--single-transaction --routines --events " +
-                              "--databases \"" + dbName.Replace("\"", "") + "\" " +
+                              "\"" + dbName.Replace("\"", "") + "\" " +
                               "--result-file=\"" + sqlFile + "\"";
 
                 var psi = new ProcessStartInfo

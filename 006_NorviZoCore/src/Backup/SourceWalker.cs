@@ -21,8 +21,7 @@ namespace NorviZo.Core.Backup
         public static List<SourceFile> WalkLocal(string root, List<string> skipped)
         {
             var list = new List<SourceFile>();
-            var top = root.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
-            Walk(top, top.Length + 1, list, skipped, true);
+            Walk(root, root.Length, list, skipped, true);
             return list;
         }
 
@@ -42,7 +41,7 @@ namespace NorviZo.Core.Backup
             Array.Sort(files, StringComparer.OrdinalIgnoreCase);
             Array.Sort(dirs, StringComparer.OrdinalIgnoreCase);
             foreach (var file in files)
-                list.Add(new SourceFile { FullPath = file, RelativePath = file.Substring(cut) });
+                list.Add(new SourceFile { FullPath = file, RelativePath = file.Substring(cut).TrimStart(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) });
             foreach (var sub in dirs)
                 Walk(sub, cut, list, skipped, false);
         }

@@ -18,7 +18,8 @@ namespace NorviZo.Core.Device
         public static DeviceInfoDto GetOrCreate(SqliteDb db, out bool created)
         {
             created = false;
-            var id = File.Exists(AppPaths.DeviceIdFile) ? File.ReadAllText(AppPaths.DeviceIdFile).Trim() : "";
+            var fileId = File.Exists(AppPaths.DeviceIdFile) ? File.ReadAllText(AppPaths.DeviceIdFile).Trim() : "";
+            var id = fileId;
             var table = db.Query("SELECT device_id, created_utc FROM device_id WHERE id=1");
             var rowId = table.Rows.Count == 0 ? "" : Convert.ToString(table.Rows[0]["device_id"]);
             if (id.Length == 0) id = rowId;
@@ -27,7 +28,7 @@ namespace NorviZo.Core.Device
                 id = Guid.NewGuid().ToString("N");
                 created = true;
             }
-            if (!File.Exists(AppPaths.DeviceIdFile) || created)
+            if (fileId != id)
             {
                 Directory.CreateDirectory(AppPaths.DataDirectory);
                 File.WriteAllText(AppPaths.DeviceIdFile, id);
