@@ -5,7 +5,7 @@ cd "$(dirname "$0")"
 export MONO_IOMAP=all
 dotnet build NorviZo.sln -nologo -v q
 # Each stand-in folder that needs a server running for the tests starts it (idempotent).
-for start in stubs/*/start.sh; do [ -f "$start" ] && bash "$start"; done
+for start in stubs/*/start.sh; do [ -f "$start" ] || continue; bash "$start"; done
 runner="${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
 status=0
 mono "$runner" bin/NorviZo.Tests.dll -noshadow -xml bin/test-results.xml || status=$?
