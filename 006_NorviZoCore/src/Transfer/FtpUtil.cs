@@ -81,8 +81,7 @@ namespace NorviZo.Core.Transfer
                 if (name == "." || name == "..")
                     continue;
                 var remote = CombineRemote(remoteDir, name);
-                // Directory detection costs an extra NLST per entry. A file name that lists
-                // without error is also treated as a folder.
+                // Directory detection costs an extra NLST per entry.
                 if (IsDirectory(settings, remote))
                 {
                     deleted += DeleteOldZipsUnder(settings, remote, cutoffUtc, depth + 1);
@@ -242,7 +241,8 @@ namespace NorviZo.Core.Transfer
         {
             try
             {
-                var request = Create(settings, remote, "NLST");
+                // The trailing slash lists the path as a folder, so a file fails instead of listing its own name.
+                var request = Create(settings, remote + "/", "NLST");
                 using (request.GetResponse())
                     return true;
             }
