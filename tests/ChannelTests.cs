@@ -1,0 +1,193 @@
+using System;
+using System.ComponentModel;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Mail;
+using ICSharpCode.SharpZipLib.Zip;
+using NorviZo.Contracts.Dto;
+using NorviZo.Core.Backup;
+using NorviZo.Core.Store;
+using NorviZo.Core.Transfer;
+using Xunit;
+
+namespace NorviZo.Tests
+{
+    /// <summary>
+    /// Share, FTP and mail channels against stubs/mpr and the servers stubs/channels/start.sh runs on 127.0.0.1.
+    /// </summary>
+    public class ChannelTests : IDisposable
+    {
+        static readonly string FtpRoot = Environment.GetEnvironmentVariable("NORVIZO_FTP_DIR") ?? "/tmp/norvizo-ftp";
+        static readonly string MailDir = Path.Combine(Environment.GetEnvironmentVariable("NORVIZO_MAIL_DIR") ?? "/tmp/norvizo-mail", "new");
+        readonly string id = "t" + Guid.NewGuid().ToString("N").Substring(0, 10);
+        readonly TestRoot t = new TestRoot();
+
+        // The share \\tmp\norvizo-share is the folder /tmp/norvizo-share under MONO_IOMAP=all.
+        string ShareDir => Path.Combine("/tmp/norvizo-share", id);
+        string Unc => @"\\tmp\norvizo-share\" + id;
+        string FtpDir => Path.Combine(FtpRoot, id);
+
+        UncSettingsDto UncSet(string sub) => new UncSettingsDto { Path = Unc + @"\" + sub, User = "u", Domain = "d", Password = "p" };
+        FtpSettingsDto FtpSet(string dir, string password = "norvizo-test") =>
+            new FtpSettingsDto { Host = "127.0.0.1", Port = 2121, User = "norvizo", Password = password, RemoteDir = dir, Passive = true };
+        SmtpSettingsDto SmtpSet(string when, int port = 2525) => new SmtpSettingsDto
+        {
+            Host = "127.0.0.1", Port = port, From = "bak@example.com", To = "ops@example.com",
+            Subject = "report {任务}", SendAfterTask = true, SendWhen = when
+        };
+
+        long AddTask(string kind, string source, bool network, bool ftp, bool delete)
+        {
+            return FileTaskStore.Insert(t.Db, new FileTaskDto
+            {
+                Name = id, Enabled = true, SourceKind = kind, SourcePath = source, CycleKind = "day", CycleInterval = 1,
+                NextRunUtc = DateTime.UtcNow.AddHours(1), DoNetwork = network, DoFtp = ftp, DoEmail = true, DoDeleteNow = delete
+            });
+        }
+
+        static string[] Zips(string dir) => Directory.Exists(dir) ? Directory.GetFiles(dir, "*.zip", SearchOption.AllDirectories) : new string[0];
+        int Mails() => Directory.Exists(MailDir) ? Directory.GetFiles(MailDir).Count(f => File.ReadAllText(f).Contains("report " + id)) : 0;
+
+        static void Old(string path, int days)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllText(path, "x");
+            File.SetLastWriteTimeUtc(path, DateTime.UtcNow.AddDays(-days));
+        }
+
+        public ChannelTests()
+        {
+            Directory.CreateDirectory(ShareDir);
+        }
+
+        public void Dispose()
+        {
+            t.Dispose();
+            foreach (var dir in new[] { ShareDir, FtpDir })
+                if (Directory.Exists(dir)) Directory.Delete(dir, true);
+        }
+
+        [Fact]
+        public void Task_sends_zip_to_share_and_ftp_mails_when_SendWhen_says_and_deletes_local_zip()
+        {
+            var src = t.MakeSource("src", "a.txt", "alpha");
+            SettingsStore.SaveXfer(t.Db, "unc", UncSet("out"));
+            SettingsStore.SaveXfer(t.Db, "ftp", FtpSet("/" + id));
+            SettingsStore.SaveXfer(t.Db, "smtp", SmtpSet("success"));
+            var task = AddTask("local", src, true, true, true);
+
+            var reply = FileBackupRunner.ExecuteNow(t.Db, task);
+
+            Assert.True(reply.StartsWith("执行成功。"), reply);
+            var onShare = Zips(Path.Combine(ShareDir, "out"));
+            var onFtp = Zips(FtpDir);
+            Assert.Single(onShare);
+            Assert.Equal(Path.GetFileName(onShare[0]), Path.GetFileName(Assert.Single(onFtp)));
+            Assert.Empty(Zips(t.Bak));
+            Assert.Equal(1, Mails());
+
+            SettingsStore.SaveXfer(t.Db, "smtp", SmtpSet("fail"));
+            Assert.StartsWith("执行成功。", FileBackupRunner.ExecuteNow(t.Db, task));
+            Assert.Equal(1, Mails());
+        }
+
+        [Fact]
+        public void Failed_channel_keeps_pending_zip_and_next_run_sends_only_that_channel()
+        {
+            var src = t.MakeSource("src", "a.txt", "alpha");
+            SettingsStore.SaveXfer(t.Db, "unc", UncSet("out"));
+            SettingsStore.SaveXfer(t.Db, "ftp", FtpSet("/" + id, "wrong"));
+            var task = AddTask("local", src, true, true, true);
+
+            var reply = FileBackupRunner.ExecuteNow(t.Db, task);
+
+            Assert.StartsWith("执行失败。", reply);
+            Assert.Contains("FTP 失败", reply);
+            var local = Assert.Single(Zips(t.Bak));
+            var pending = PendingBackup.Parse(FileTaskStore.GetById(t.Db, task).PendingJson).Items[0];
+            Assert.True(pending.NetworkOk);
+            Assert.False(pending.FtpOk);
+            File.Delete(Assert.Single(Zips(ShareDir)));
+
+            SettingsStore.SaveXfer(t.Db, "ftp", FtpSet("/" + id));
+            reply = FileBackupRunner.ExecuteNow(t.Db, task);
+
+            Assert.True(reply.StartsWith("执行成功。"), reply);
+            Assert.Contains("沿用未传完的包", reply);
+            Assert.Equal(Path.GetFileName(local), Path.GetFileName(Assert.Single(Zips(FtpDir))));
+            Assert.Empty(Zips(ShareDir));
+            Assert.False(File.Exists(local));
+            Assert.Null(FileTaskStore.GetById(t.Db, task).PendingJson);
+        }
+
+        [Fact]
+        public void Ftp_source_is_downloaded_with_server_times_and_removed_and_share_source_is_read_in_place()
+        {
+            var when = new DateTime(2020, 1, 2, 3, 4, 6, DateTimeKind.Utc);
+            Old(Path.Combine(FtpDir, "src", "a.txt"), 0);
+            Old(Path.Combine(FtpDir, "src", "sub", "b.txt"), 0);
+            File.SetLastWriteTimeUtc(Path.Combine(FtpDir, "src", "sub", "b.txt"), when);
+            SettingsStore.SaveXfer(t.Db, "ftp", FtpSet("/"));
+            var temps = Directory.GetDirectories(Path.GetTempPath(), "talnonix-ftp-*").Length;
+
+            var reply = FileBackupRunner.ExecuteNow(t.Db, AddTask("ftp", "/" + id + "/src", false, false, false));
+
+            Assert.True(reply.StartsWith("执行成功。"), reply);
+            Assert.Equal(temps, Directory.GetDirectories(Path.GetTempPath(), "talnonix-ftp-*").Length);
+            var packed = Assert.Single(Zips(t.Bak));
+            using (var zip = new ZipFile(packed))
+            {
+                Assert.Equal(2, (int)zip.Count);
+                Assert.Equal(when, zip.GetEntry("sub/b.txt").DateTime.ToUniversalTime());
+            }
+            File.Delete(packed);
+
+            Old(Path.Combine(ShareDir, "in", "c.txt"), 0);
+            var share = AddTask("unc", Unc + @"\in", false, false, false);
+            Assert.StartsWith("执行成功。", FileBackupRunner.ExecuteNow(t.Db, share));
+            using (var zip = new ZipFile(Assert.Single(Zips(t.Bak))))
+                Assert.NotNull(zip.GetEntry("c.txt"));
+        }
+
+        [Fact]
+        public void Channel_tests_pass_against_the_servers_and_fail_with_a_message()
+        {
+            Directory.CreateDirectory(Path.Combine(ShareDir, "out"));
+            Directory.CreateDirectory(FtpDir);
+
+            UncShare.Test(UncSet("out"));
+            FtpUtil.Test(FtpSet("/" + id));
+            MailUtil.Test(SmtpSet("all"));
+
+            Assert.Contains("共享路径不可读", Assert.Throws<DirectoryNotFoundException>(() => UncShare.Test(UncSet("missing"))).Message);
+            var share = new UncSettingsDto { Path = @"\\tmp\no-such-share-" + id + @"\x" };
+            Assert.Contains("连接共享失败", Assert.Throws<Win32Exception>(() => UncShare.Test(share)).Message);
+            Assert.Contains("530", Assert.Throws<WebException>(() => FtpUtil.Test(FtpSet("/" + id, "wrong"))).Message);
+            Assert.Contains("550", Assert.Throws<WebException>(() => FtpUtil.Test(FtpSet("/" + id + "/missing"))).Message);
+            Assert.NotEmpty(Assert.Throws<SmtpException>(() => MailUtil.Test(SmtpSet("all", 2))).Message);
+        }
+
+        [Fact]
+        public void DeleteOldZips_on_share_ftp_and_local_remove_only_zips_older_than_the_days()
+        {
+            foreach (var dir in new[] { Path.Combine(ShareDir, "keep"), FtpDir, t.Bak })
+            {
+                Old(Path.Combine(dir, "sub", "old.zip"), 10);
+                Old(Path.Combine(dir, "new.zip"), 2);
+                Old(Path.Combine(dir, "old.txt"), 10);
+            }
+
+            Assert.Equal(1, UncShare.DeleteOldZips(UncSet("keep"), 7, DateTime.UtcNow));
+            Assert.Equal(1, FtpUtil.DeleteOldZips(FtpSet("/" + id), 7, DateTime.UtcNow));
+            Assert.Equal(0, LocalPurge.DeleteOldZips(t.Bak, 0, DateTime.UtcNow));
+            Assert.Equal(1, LocalPurge.DeleteOldZips(t.Bak, 7, DateTime.UtcNow));
+
+            foreach (var dir in new[] { Path.Combine(ShareDir, "keep"), FtpDir, t.Bak })
+            {
+                Assert.False(File.Exists(Path.Combine(dir, "sub", "old.zip")), dir);
+                Assert.True(File.Exists(Path.Combine(dir, "new.zip")) && File.Exists(Path.Combine(dir, "old.txt")), dir);
+            }
+        }
+    }
+}
