@@ -128,8 +128,13 @@ namespace NorviZo.Baidu
             var threads = Enumerable.Range(0, Math.Max(1, Math.Min(_parallel, missing.Count))).Select(i => new Thread(worker)).ToList();
             threads.ForEach(t => t.Start());
             threads.ForEach(t => t.Join());
-            // The checkpoint stays, so the next run of the unchanged file sends only the missing parts.
-            if (failure != null) throw new InvalidOperationException("百度网盘分片上传失败，下次续传：" + failure.Message);
+            if (failure != null)
+            {
+                // After a lost connection the checkpoint stays, so the next run of the unchanged file sends only
+                // the missing parts; a part the service refused drops it, so the next run starts a new upload.
+                if (failure is InvalidOperationException) BaiduUploadCheckpoint.Delete(AppPaths.DataDirectory, localPath);
+                throw new InvalidOperationException("百度网盘分片上传失败，下次续传：" + failure.Message);
+            }
 
             try
             {
