@@ -23,9 +23,15 @@ namespace NorviZo.Media.Disks
             var json = new List<List<Dictionary<string, object>>>();
             foreach (string line in lines)
             {
-                if (line.Trim().StartsWith("["))
+                if (line.Trim().StartsWith("[") || line.Trim().StartsWith("{"))
                 {
-                    json.Add(JsonUtil.FromJson<List<Dictionary<string, object>>>(line.Trim()));
+                    var rows = new List<Dictionary<string, object>>();
+                    foreach (object row in Items(JsonUtil.FromJson<object>(line.Trim())))
+                    {
+                        rows.Add((Dictionary<string, object>)row);
+                    }
+
+                    json.Add(rows);
                 }
             }
 
@@ -93,15 +99,11 @@ namespace NorviZo.Media.Disks
         public static List<string> Letters(Dictionary<string, object> part)
         {
             var list = new List<string>();
-            object paths;
-            if (part.TryGetValue("AccessPaths", out paths) && paths is IEnumerable && !(paths is string))
+            foreach (object a in Items(part["AccessPaths"]))
             {
-                foreach (object a in (IEnumerable)paths)
+                if (a != null && !Str(a).StartsWith(@"\\?\"))
                 {
-                    if (a != null && !Str(a).StartsWith(@"\\?\"))
-                    {
-                        list.Add(Str(a));
-                    }
+                    list.Add(Str(a));
                 }
             }
 
@@ -118,15 +120,11 @@ namespace NorviZo.Media.Disks
         /// <summary>The volume GUID path, e.g. "\\?\Volume{...}\", or null.</summary>
         public static string VolumePath(Dictionary<string, object> part)
         {
-            object paths;
-            if (part.TryGetValue("AccessPaths", out paths) && paths is IEnumerable && !(paths is string))
+            foreach (object a in Items(part["AccessPaths"]))
             {
-                foreach (object a in (IEnumerable)paths)
+                if (a != null && Str(a).StartsWith(@"\\?\Volume", StringComparison.OrdinalIgnoreCase))
                 {
-                    if (a != null && Str(a).StartsWith(@"\\?\Volume", StringComparison.OrdinalIgnoreCase))
-                    {
-                        return Str(a);
-                    }
+                    return Str(a);
                 }
             }
 
@@ -149,6 +147,20 @@ namespace NorviZo.Media.Disks
 
             string r = root.Replace('\\', '/').TrimEnd('/') + "/";
             return (path.Replace('\\', '/').TrimEnd('/') + "/").StartsWith(r, StringComparison.OrdinalIgnoreCase);
+        }
+
+        /// <summary>
+        /// The items of a JSON array; Windows PowerShell 5.1 may write an array as {"value":[...],"Count":n}.
+        /// </summary>
+        private static IEnumerable Items(object json)
+        {
+            var map = json as Dictionary<string, object>;
+            if (map != null)
+            {
+                return map.ContainsKey("value") ? Items(map["value"]) : new object[] { map };
+            }
+
+            return json is string || json == null ? new object[] { json } : (IEnumerable)json;
         }
 
         public static int Int(object value)
