@@ -25,6 +25,7 @@ namespace NorviZo.Media.Disks
             Run(script);
         }
 
+        /// <summary>Removes the disk's letters and, from level 2, takes the disk offline.</summary>
         public static void Isolate(LiveDiskDto live, int level)
         {
             StorageView view = StorageView.Read();
