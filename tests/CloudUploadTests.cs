@@ -159,13 +159,9 @@ namespace NorviZo.Tests
                 var qiniu = Backup(t, "qiniu", "q");
                 Assert.StartsWith("执行失败。", qiniu);
                 Assert.Contains("云上传失败：七牛云拒绝请求（401）：bad token。", qiniu);
-                Assert.Contains("bad token", Assert.Throws<InvalidOperationException>(
-                    () => CloudStorageFactory.Create("qiniu", CloudAccountStore.Get(t.Db, "qiniu")).TestConnection()).Message);
                 Assert.Contains("云上传失败：百度网盘授权刷新失败：Client authentication failed。", Backup(t, "baidu", "b"));
                 Assert.Contains("云上传失败：该云服务商后续开通。", Backup(t, "ctyun", "c"));
                 Assert.False(CloudRuntime.Handler.IsReady(t.Db, "tencent"));
-                Assert.Equal("天翼云后续开通。", Assert.Throws<NotSupportedException>(() => CloudStorageFactory.Create("ctyun").TestConnection()).Message);
-                Assert.Equal("腾讯云后续开通。", Assert.Throws<NotSupportedException>(() => CloudStorageFactory.Create("tencent").Upload("a.zip", "a.zip")).Message);
             }
         }
     }

@@ -166,8 +166,8 @@ namespace NorviZo.Baidu
             {
                 var page = Call(pan + "/rest/2.0/xpan/multimedia?method=listall&recursion=1&limit=1000&start=" + start
                     + "&path=" + Uri.EscapeDataString(wanted.Substring(0, wanted.LastIndexOf('/'))), null);
-                // errno -9: the folder does not exist, so nothing has expired.
-                if (Convert.ToInt32(page.ContainsKey("errno") ? page["errno"] : 0) == -9) break;
+                // errno -9 or 31066: the folder does not exist, so nothing has expired.
+                if (Convert.ToInt32(page.ContainsKey("errno") ? page["errno"] : 0) is -9 or 31066) break;
                 Check(page);
                 foreach (Dictionary<string, object> item in (IEnumerable)page["list"])
                 {
@@ -263,12 +263,14 @@ namespace NorviZo.Baidu
             return Send(request);
         }
 
-        /// <summary>A reply with a non-zero errno throws with the service's errno and message.</summary>
+        /// <summary>A reply with a non-zero errno or error_code throws with the service's code and message.</summary>
         private static Dictionary<string, object> Check(Dictionary<string, object> reply)
         {
             var errno = reply.ContainsKey("errno") ? Convert.ToInt32(reply["errno"]) : 0;
             if (errno != 0)
                 throw new InvalidOperationException("百度网盘返回错误 " + errno + "：" + (reply.ContainsKey("errmsg") ? reply["errmsg"] : "") + "。");
+            if (reply.ContainsKey("error_code") && Convert.ToInt32(reply["error_code"]) != 0)
+                throw new InvalidOperationException("百度网盘返回错误 " + reply["error_code"] + "：" + (reply.ContainsKey("error_msg") ? reply["error_msg"] : "") + "。");
             return reply;
         }
 

@@ -22,14 +22,14 @@ namespace NorviZo.Baidu
         public List<int> Done { get; set; }
 
         /// <summary>Null when the file has no saved state.</summary>
-        public static BaiduUploadCheckpoint Load(string dataDirectory, string localPath)
+        internal static BaiduUploadCheckpoint Load(string dataDirectory, string localPath)
         {
             var file = FileFor(dataDirectory, localPath);
             if (!File.Exists(file)) return null;
             return new JavaScriptSerializer().Deserialize<BaiduUploadCheckpoint>(File.ReadAllText(file, Encoding.UTF8));
         }
 
-        public void Save(string dataDirectory)
+        internal void Save(string dataDirectory)
         {
             var file = FileFor(dataDirectory, LocalPath);
             Directory.CreateDirectory(Path.GetDirectoryName(file));
