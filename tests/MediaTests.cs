@@ -110,7 +110,7 @@ namespace NorviZo.Tests
                 Assert.Contains("序列号不符，拒绝写入。", reply);
                 Assert.Single(Directory.GetFileSystemEntries(vol));
                 Assert.Empty(Zips(t.Bak));
-                // The window has closed, so the failed run takes the disk offline at once.
+                // The run is outside the window, so the failed run takes the disk offline at once.
                 Assert.Equal(true, Disk(t)["IsOffline"]);
                 Assert.InRange(MediaTaskStore.GetById(t.Db, id).NextRunUtc.Value, DateTime.UtcNow.AddMinutes(4), DateTime.UtcNow.AddMinutes(6));
             }
@@ -202,7 +202,6 @@ namespace NorviZo.Tests
                 var vol = AddDisk(t, false, "D", "USB-1", out mediaId);
                 MediaStore.RequestLetter(t.Db, mediaId, "hide");
                 var id = AddTask(t, mediaId, false, 7);
-                var start = DateTime.Now.AddHours(2);
 
                 MediaRunner.ExecuteDue(t.Db);
 
@@ -211,7 +210,8 @@ namespace NorviZo.Tests
                 Assert.StartsWith("已卷离线，已去掉 ", record.LetterResult);
                 Assert.False(Directory.Exists(Path.Combine(t.Root, "disks", "mnt", "D")));
                 var task = MediaTaskStore.GetById(t.Db, id);
-                Assert.Equal(new DateTime(start.Year, start.Month, start.Day, start.Hour, start.Minute, 0), task.NextRunUtc.Value.ToLocalTime());
+                Assert.Equal(task.WindowStart, task.NextRunUtc.Value.ToLocalTime().ToString("HH:mm"));
+                Assert.InRange(task.NextRunUtc.Value, DateTime.UtcNow.AddHours(1), DateTime.UtcNow.AddHours(3));
                 Assert.Contains("未到任务开始时间", LogStore.List(t.Db, "media", 10)[0].Message);
             }
         }
