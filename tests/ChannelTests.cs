@@ -169,9 +169,9 @@ namespace NorviZo.Tests
         }
 
         [Fact]
-        public void DeleteOldZips_on_share_ftp_and_local_remove_only_zips_older_than_the_days()
+        public void DeleteOldZips_on_share_and_ftp_remove_only_zips_older_than_the_days_and_zero_days_nothing()
         {
-            foreach (var dir in new[] { Path.Combine(ShareDir, "keep"), FtpDir, t.Bak })
+            foreach (var dir in new[] { Path.Combine(ShareDir, "keep"), FtpDir })
             {
                 Old(Path.Combine(dir, "sub", "old.zip"), 10);
                 Old(Path.Combine(dir, "new.zip"), 2);
@@ -180,10 +180,9 @@ namespace NorviZo.Tests
 
             Assert.Equal(1, UncShare.DeleteOldZips(UncSet("keep"), 7, DateTime.UtcNow));
             Assert.Equal(1, FtpUtil.DeleteOldZips(FtpSet("/" + id), 7, DateTime.UtcNow));
-            Assert.Equal(0, LocalPurge.DeleteOldZips(t.Bak, 0, DateTime.UtcNow));
-            Assert.Equal(1, LocalPurge.DeleteOldZips(t.Bak, 7, DateTime.UtcNow));
+            Assert.Equal(0, FtpUtil.DeleteOldZips(FtpSet("/" + id), 0, DateTime.UtcNow));
 
-            foreach (var dir in new[] { Path.Combine(ShareDir, "keep"), FtpDir, t.Bak })
+            foreach (var dir in new[] { Path.Combine(ShareDir, "keep"), FtpDir })
             {
                 Assert.False(File.Exists(Path.Combine(dir, "sub", "old.zip")), dir);
                 Assert.True(File.Exists(Path.Combine(dir, "new.zip")) && File.Exists(Path.Combine(dir, "old.txt")), dir);

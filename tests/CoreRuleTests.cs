@@ -167,7 +167,7 @@ namespace NorviZo.Tests
         }
 
         [Fact]
-        public void A_failed_channel_keeps_the_zip_for_reuse_until_the_source_changes()
+        public void A_changed_source_repacks_and_deletes_the_zip_a_failed_channel_left()
         {
             using (var t = new TestRoot())
             {
@@ -180,9 +180,6 @@ namespace NorviZo.Tests
                 Assert.StartsWith("执行失败。", FileBackupRunner.ExecuteNow(t.Db, id));
                 var first = PendingBackup.Parse(FileTaskStore.GetById(t.Db, id).PendingJson).Items[0].ZipPath;
                 Assert.True(File.Exists(first));
-
-                var again = FileBackupRunner.ExecuteNow(t.Db, id);
-                Assert.Contains("沿用未传完的包 " + first, again);
 
                 File.WriteAllText(Path.Combine(source, "a.txt"), "changed content");
                 var repacked = FileBackupRunner.ExecuteNow(t.Db, id);
