@@ -50,6 +50,8 @@ namespace NorviZo.Tests
                         Assert.Equal("beta", r.ReadToEnd());
                 }
                 Assert.Equal(1, LogStore.List(t.Db, "file", 10).Count);
+                var counts = TaskScheduleStore.GetHomeCounts(t.Db);
+                Assert.Equal(new[] { 1, 1, 1, 0 }, new[] { counts.FileTaskCount, counts.FileExecutedCount, counts.ManualLogCount, counts.AutoLogCount });
                 var task = FileTaskStore.GetById(t.Db, id);
                 Assert.Equal(1, task.RunCount);
                 Assert.True(task.NextRunUtc > DateTime.UtcNow.AddHours(23));
