@@ -7,10 +7,10 @@ using System.Net;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
-using System.Web.Script.Serialization;
 using NorviZo.Contracts.Cloud;
 using NorviZo.Contracts.Dto;
 using NorviZo.Core.Transfer;
+using NorviZo.Core.Security;
 
 namespace NorviZo.Qiniu
 {
@@ -55,7 +55,7 @@ namespace NorviZo.Qiniu
             var length = new FileInfo(localPath).Length;
             // The token must outlive the upload, so a paced upload gets its expected duration on top.
             var deadline = (long)(DateTime.UtcNow - Epoch).TotalSeconds + 3600 + (_kbps > 0 ? length / 1024 / _kbps : 0);
-            var policy = new JavaScriptSerializer().Serialize(new Dictionary<string, object>
+            var policy = JsonUtil.ToJson(new Dictionary<string, object>
             {
                 { "scope", _account.Bucket + ":" + remoteKey },
                 { "deadline", deadline }
@@ -150,7 +150,7 @@ namespace NorviZo.Qiniu
             {
                 var text = reader.ReadToEnd();
                 var reply = text.Trim().StartsWith("{")
-                    ? new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(text)
+                    ? JsonUtil.FromJson<Dictionary<string, object>>(text)
                     : new Dictionary<string, object>();
                 if ((int)response.StatusCode >= 300)
                 {

@@ -8,11 +8,11 @@ using System.Net;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
-using System.Web.Script.Serialization;
 using NorviZo.Contracts.Cloud;
 using NorviZo.Contracts.Dto;
 using NorviZo.Core;
 using NorviZo.Core.Transfer;
+using NorviZo.Core.Security;
 
 namespace NorviZo.Baidu
 {
@@ -75,7 +75,7 @@ namespace NorviZo.Baidu
                 var md5s = PartDigests(localPath);
                 var created = Check(Call(pan + "/rest/2.0/xpan/file?method=precreate", Form(
                     "path", path, "size", file.Length.ToString(), "isdir", "0", "autoinit", "1", "rtype", "3",
-                    "block_list", new JavaScriptSerializer().Serialize(md5s))));
+                    "block_list", JsonUtil.ToJson(md5s))));
                 checkpoint = new BaiduUploadCheckpoint
                 {
                     LocalPath = localPath,
@@ -140,7 +140,7 @@ namespace NorviZo.Baidu
             {
                 Check(Call(pan + "/rest/2.0/xpan/file?method=create", Form(
                     "path", path, "size", file.Length.ToString(), "isdir", "0", "rtype", "3",
-                    "uploadid", checkpoint.UploadId, "block_list", new JavaScriptSerializer().Serialize(checkpoint.BlockMd5))));
+                    "uploadid", checkpoint.UploadId, "block_list", JsonUtil.ToJson(checkpoint.BlockMd5))));
             }
             finally
             {
@@ -183,7 +183,7 @@ namespace NorviZo.Baidu
             {
                 var batch = doomed.Skip(i).Take(100).ToList();
                 Check(Call(pan + "/rest/2.0/xpan/file?method=filemanager&opera=delete",
-                    Form("async", "0", "filelist", new JavaScriptSerializer().Serialize(batch))));
+                    Form("async", "0", "filelist", JsonUtil.ToJson(batch))));
                 if (onDeleted != null) batch.ForEach(p => onDeleted(p.Substring(root.Length)));
             }
             return doomed.Count;
@@ -290,7 +290,7 @@ namespace NorviZo.Baidu
             using (response)
             using (var reader = new StreamReader(response.GetResponseStream(), Encoding.UTF8))
             {
-                return new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(reader.ReadToEnd());
+                return JsonUtil.FromJson<Dictionary<string, object>>(reader.ReadToEnd());
             }
         }
 

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Security.Cryptography;
 using System.Text;
-using System.Web.Script.Serialization;
+using NorviZo.Core.Security;
 
 namespace NorviZo.Baidu
 {
@@ -26,14 +26,14 @@ namespace NorviZo.Baidu
         {
             var file = FileFor(dataDirectory, localPath);
             if (!File.Exists(file)) return null;
-            return new JavaScriptSerializer().Deserialize<BaiduUploadCheckpoint>(File.ReadAllText(file, Encoding.UTF8));
+            return JsonUtil.FromJson<BaiduUploadCheckpoint>(File.ReadAllText(file, Encoding.UTF8));
         }
 
         internal void Save(string dataDirectory)
         {
             var file = FileFor(dataDirectory, LocalPath);
             Directory.CreateDirectory(Path.GetDirectoryName(file));
-            File.WriteAllText(file, new JavaScriptSerializer().Serialize(this), Encoding.UTF8);
+            File.WriteAllText(file, JsonUtil.ToJson(this), Encoding.UTF8);
         }
 
         /// <summary>Removes the resume state of that local file; a missing state is fine.</summary>
