@@ -5,17 +5,15 @@ using NorviZo.Core.Security;
 
 namespace NorviZo.Media.Disks
 {
-    /// <summary>One reading of Get-Disk, Get-Partition and Get-Volume, each row a property bag.</summary>
+    /// <summary>One reading of Get-Disk and Get-Partition, each row a property bag.</summary>
     internal sealed class StorageView
     {
         private const string Script =
-            "ConvertTo-Json -Compress -InputObject @(Get-Disk | Select-Object Number,SerialNumber,Signature,Guid,Size,BusType,IsSystem,IsBoot,IsOffline,Path);"
-            + "ConvertTo-Json -Compress -InputObject @(Get-Partition | Select-Object DiskNumber,PartitionNumber,Size,IsOffline,AccessPaths);"
-            + "ConvertTo-Json -Compress -InputObject @(Get-Volume | Select-Object Path,SizeRemaining)";
+            "ConvertTo-Json -Compress -InputObject @(Get-Disk | Select-Object Number,SerialNumber,Signature,Guid,Size,IsSystem,IsBoot,IsOffline);"
+            + "ConvertTo-Json -Compress -InputObject @(Get-Partition | Select-Object DiskNumber,PartitionNumber,Size,IsOffline,AccessPaths)";
 
         public List<Dictionary<string, object>> Disks { get; private set; }
         public List<Dictionary<string, object>> Partitions { get; private set; }
-        public List<Dictionary<string, object>> Volumes { get; private set; }
 
         public static StorageView Read()
         {
@@ -35,12 +33,12 @@ namespace NorviZo.Media.Disks
                 }
             }
 
-            if (json.Count != 3)
+            if (json.Count != 2)
             {
                 throw new InvalidOperationException("磁盘列表读取不完整。");
             }
 
-            return new StorageView { Disks = json[0], Partitions = json[1], Volumes = json[2] };
+            return new StorageView { Disks = json[0], Partitions = json[1] };
         }
 
         public Dictionary<string, object> Disk(int number)
@@ -87,12 +85,6 @@ namespace NorviZo.Media.Disks
             }
 
             return disk;
-        }
-
-        public long FreeBytes(string volumePath)
-        {
-            Dictionary<string, object> v = Volumes.Find(x => string.Equals(Str(x["Path"]), volumePath, StringComparison.OrdinalIgnoreCase));
-            return v == null ? 0 : Long(v["SizeRemaining"]);
         }
 
         /// <summary>The partition's drive letters and mount folders as Windows writes them, e.g. "E:\".</summary>
