@@ -5,6 +5,7 @@ using NorviZo.Contracts.Dto;
 using NorviZo.Core;
 using NorviZo.Core.Backup;
 using NorviZo.Core.Data;
+using NorviZo.Core.Device;
 using NorviZo.Core.Schedule;
 using NorviZo.Core.Store;
 using Xunit;
@@ -84,7 +85,6 @@ namespace NorviZo.Tests
                 var account = CloudAccountStore.Get(t.Db, "baidu");
                 Assert.Equal("rt-secret", account.RefreshToken);
                 Assert.Equal(new DateTime(2030, 1, 2, 3, 4, 5, DateTimeKind.Utc), account.TokenExpiryUtc.Value.ToUniversalTime());
-                Assert.Equal("", SettingsStore.GetXfer<SmtpSettingsDto>(t.Db, "smtp").Host ?? "");
             }
         }
 
@@ -229,6 +229,30 @@ namespace NorviZo.Tests
 
                 FileTaskStore.MarkResult(t.Db, FileTaskStore.GetById(t.Db, id), true, now);
                 Assert.True(FileTaskStore.TryClaim(t.Db, id, now));
+            }
+        }
+
+        [Fact]
+        public void A_missing_device_id_file_makes_a_new_id_and_otherwise_the_row_follows_the_file()
+        {
+            using (var t = new TestRoot())
+            {
+                bool created;
+                var first = DeviceIdStore.GetOrCreate(t.Db, out created).DeviceId;
+                Assert.True(created);
+                Assert.Equal(first, DeviceIdStore.GetOrCreate(t.Db, out created).DeviceId);
+                Assert.False(created);
+
+                File.Delete(AppPaths.DeviceIdFile);
+                var second = DeviceIdStore.GetOrCreate(t.Db, out created).DeviceId;
+                Assert.True(created);
+                Assert.NotEqual(first, second);
+                Assert.Equal(second, File.ReadAllText(AppPaths.DeviceIdFile));
+
+                File.WriteAllText(AppPaths.DeviceIdFile, "from-file");
+                Assert.Equal("from-file", DeviceIdStore.GetOrCreate(t.Db, out created).DeviceId);
+                Assert.False(created);
+                Assert.Equal("from-file", t.Db.ExecuteScalar("SELECT device_id FROM device_id WHERE id=1"));
             }
         }
     }

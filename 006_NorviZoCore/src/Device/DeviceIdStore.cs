@@ -12,28 +12,23 @@ namespace NorviZo.Core.Device
     public static class DeviceIdStore
     {
         /// <summary>
-        /// Keeps an existing id (from the file, else from the row) and writes it to both; makes a
-        /// new one only when neither has it, and then sets created.
+        /// The file's id stands and the row follows it. When the file is missing or empty a new id
+        /// is made and written to both, and created is set (the website login is then dropped).
         /// </summary>
         public static DeviceInfoDto GetOrCreate(SqliteDb db, out bool created)
         {
             created = false;
-            var fileId = File.Exists(AppPaths.DeviceIdFile) ? File.ReadAllText(AppPaths.DeviceIdFile).Trim() : "";
-            var id = fileId;
+            var id = File.Exists(AppPaths.DeviceIdFile) ? File.ReadAllText(AppPaths.DeviceIdFile).Trim() : "";
             var table = db.Query("SELECT device_id, created_utc FROM device_id WHERE id=1");
             var rowId = table.Rows.Count == 0 ? "" : Convert.ToString(table.Rows[0]["device_id"]);
-            if (id.Length == 0) id = rowId;
             if (id.Length == 0)
             {
                 id = Guid.NewGuid().ToString("N");
                 created = true;
-            }
-            if (fileId != id)
-            {
                 Directory.CreateDirectory(AppPaths.DataDirectory);
                 File.WriteAllText(AppPaths.DeviceIdFile, id);
             }
-            var createdUtc = table.Rows.Count == 0 ? SqliteDb.UtcNowText() : Convert.ToString(table.Rows[0]["created_utc"]);
+            var createdUtc = created || table.Rows.Count == 0 ? SqliteDb.UtcNowText() : Convert.ToString(table.Rows[0]["created_utc"]);
             if (id != rowId)
             {
                 db.Execute("INSERT OR REPLACE INTO device_id (id, device_id, created_utc) VALUES (1, @d, @u)",
