@@ -18,38 +18,66 @@ namespace NorviZo.Tests
     /// </summary>
     public class ChannelTests : IDisposable
     {
-        static readonly string FtpRoot = Environment.GetEnvironmentVariable("NORVIZO_FTP_DIR") ?? "/tmp/norvizo-ftp";
-        static readonly string MailDir = Path.Combine(Environment.GetEnvironmentVariable("NORVIZO_MAIL_DIR") ?? "/tmp/norvizo-mail", "new");
-        readonly string id = "t" + Guid.NewGuid().ToString("N").Substring(0, 10);
-        readonly TestRoot t = new TestRoot();
+        private static readonly string FtpRoot = Environment.GetEnvironmentVariable("NORVIZO_FTP_DIR") ?? "/tmp/norvizo-ftp";
+        private static readonly string MailDir = Path.Combine(Environment.GetEnvironmentVariable("NORVIZO_MAIL_DIR") ?? "/tmp/norvizo-mail", "new");
+        private readonly string _id = "t" + Guid.NewGuid().ToString("N").Substring(0, 10);
+        private readonly TestRoot _root = new TestRoot();
 
         // The share \\tmp\norvizo-share is the folder /tmp/norvizo-share under MONO_IOMAP=all.
-        string ShareDir => Path.Combine("/tmp/norvizo-share", id);
-        string Unc => @"\\tmp\norvizo-share\" + id;
-        string FtpDir => Path.Combine(FtpRoot, id);
-
-        UncSettingsDto UncSet(string sub) => new UncSettingsDto { Path = Unc + @"\" + sub, User = "u", Domain = "d", Password = "p" };
-        FtpSettingsDto FtpSet(string dir, string password = "norvizo-test") =>
-            new FtpSettingsDto { Host = "127.0.0.1", Port = 2121, User = "norvizo", Password = password, RemoteDir = dir, Passive = true };
-        SmtpSettingsDto SmtpSet(string when, int port = 2525) => new SmtpSettingsDto
+        private string ShareDir
         {
-            Host = "127.0.0.1", Port = port, From = "bak@example.com", To = "ops@example.com",
-            Subject = "report {任务}", SendAfterTask = true, SendWhen = when
-        };
+            get { return Path.Combine("/tmp/norvizo-share", _id); }
+        }
 
-        long AddTask(string kind, string source, bool network, bool ftp, bool delete)
+        private string Unc
         {
-            return FileTaskStore.Insert(t.Db, new FileTaskDto
+            get { return @"\\tmp\norvizo-share\" + _id; }
+        }
+
+        private string FtpDir
+        {
+            get { return Path.Combine(FtpRoot, _id); }
+        }
+
+        private UncSettingsDto UncSet(string sub)
+        {
+            return new UncSettingsDto { Path = Unc + @"\" + sub, User = "u", Domain = "d", Password = "p" };
+        }
+
+        private FtpSettingsDto FtpSet(string dir, string password = "norvizo-test")
+        {
+            return new FtpSettingsDto { Host = "127.0.0.1", Port = 2121, User = "norvizo", Password = password, RemoteDir = dir, Passive = true };
+        }
+
+        private SmtpSettingsDto SmtpSet(string when, int port = 2525)
+        {
+            return new SmtpSettingsDto
             {
-                Name = id, Enabled = true, SourceKind = kind, SourcePath = source, CycleKind = "day", CycleInterval = 1,
+                Host = "127.0.0.1", Port = port, From = "bak@example.com", To = "ops@example.com",
+                Subject = "report {任务}", SendAfterTask = true, SendWhen = when
+            };
+        }
+
+        private long AddTask(string kind, string source, bool network, bool ftp, bool delete)
+        {
+            return FileTaskStore.Insert(_root.Db, new FileTaskDto
+            {
+                Name = _id, Enabled = true, SourceKind = kind, SourcePath = source, CycleKind = "day", CycleInterval = 1,
                 NextRunUtc = DateTime.UtcNow.AddHours(1), DoNetwork = network, DoFtp = ftp, DoEmail = true, DoDeleteNow = delete
             });
         }
 
-        static string[] Zips(string dir) => Directory.Exists(dir) ? Directory.GetFiles(dir, "*.zip", SearchOption.AllDirectories) : new string[0];
-        int Mails() => Directory.Exists(MailDir) ? Directory.GetFiles(MailDir).Count(f => File.ReadAllText(f).Contains("report " + id)) : 0;
+        private static string[] Zips(string dir)
+        {
+            return Directory.Exists(dir) ? Directory.GetFiles(dir, "*.zip", SearchOption.AllDirectories) : new string[0];
+        }
 
-        static void Old(string path, int days)
+        private int Mails()
+        {
+            return Directory.Exists(MailDir) ? Directory.GetFiles(MailDir).Count(f => File.ReadAllText(f).Contains("report " + _id)) : 0;
+        }
+
+        private static void Old(string path, int days)
         {
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             File.WriteAllText(path, "x");
@@ -63,7 +91,7 @@ namespace NorviZo.Tests
 
         public void Dispose()
         {
-            t.Dispose();
+            _root.Dispose();
             foreach (var dir in new[] { ShareDir, FtpDir })
                 if (Directory.Exists(dir)) Directory.Delete(dir, true);
         }
@@ -71,54 +99,54 @@ namespace NorviZo.Tests
         [Fact]
         public void Task_sends_zip_to_share_and_ftp_mails_when_SendWhen_says_and_deletes_local_zip()
         {
-            var src = t.MakeSource("src", "a.txt", "alpha");
-            SettingsStore.SaveXfer(t.Db, "unc", UncSet("out"));
-            SettingsStore.SaveXfer(t.Db, "ftp", FtpSet("/" + id));
-            SettingsStore.SaveXfer(t.Db, "smtp", SmtpSet("success"));
+            var src = _root.MakeSource("src", "a.txt", "alpha");
+            SettingsStore.SaveXfer(_root.Db, "unc", UncSet("out"));
+            SettingsStore.SaveXfer(_root.Db, "ftp", FtpSet("/" + _id));
+            SettingsStore.SaveXfer(_root.Db, "smtp", SmtpSet("success"));
             var task = AddTask("local", src, true, true, true);
 
-            var reply = FileBackupRunner.ExecuteNow(t.Db, task);
+            var reply = FileBackupRunner.ExecuteNow(_root.Db, task);
 
             Assert.True(reply.StartsWith("执行成功。"), reply);
             var onShare = Zips(Path.Combine(ShareDir, "out"));
             var onFtp = Zips(FtpDir);
             Assert.Single(onShare);
             Assert.Equal(Path.GetFileName(onShare[0]), Path.GetFileName(Assert.Single(onFtp)));
-            Assert.Empty(Zips(t.Bak));
+            Assert.Empty(Zips(_root.Bak));
             Assert.Equal(1, Mails());
 
-            SettingsStore.SaveXfer(t.Db, "smtp", SmtpSet("fail"));
-            Assert.StartsWith("执行成功。", FileBackupRunner.ExecuteNow(t.Db, task));
+            SettingsStore.SaveXfer(_root.Db, "smtp", SmtpSet("fail"));
+            Assert.StartsWith("执行成功。", FileBackupRunner.ExecuteNow(_root.Db, task));
             Assert.Equal(1, Mails());
         }
 
         [Fact]
         public void Failed_channel_keeps_pending_zip_and_next_run_sends_only_that_channel()
         {
-            var src = t.MakeSource("src", "a.txt", "alpha");
-            SettingsStore.SaveXfer(t.Db, "unc", UncSet("out"));
-            SettingsStore.SaveXfer(t.Db, "ftp", FtpSet("/" + id, "wrong"));
+            var src = _root.MakeSource("src", "a.txt", "alpha");
+            SettingsStore.SaveXfer(_root.Db, "unc", UncSet("out"));
+            SettingsStore.SaveXfer(_root.Db, "ftp", FtpSet("/" + _id, "wrong"));
             var task = AddTask("local", src, true, true, true);
 
-            var reply = FileBackupRunner.ExecuteNow(t.Db, task);
+            var reply = FileBackupRunner.ExecuteNow(_root.Db, task);
 
             Assert.StartsWith("执行失败。", reply);
             Assert.Contains("FTP 失败", reply);
-            var local = Assert.Single(Zips(t.Bak));
-            var pending = PendingBackup.Parse(FileTaskStore.GetById(t.Db, task).PendingJson).Items[0];
+            var local = Assert.Single(Zips(_root.Bak));
+            var pending = PendingBackup.Parse(FileTaskStore.GetById(_root.Db, task).PendingJson).Items[0];
             Assert.True(pending.NetworkOk);
             Assert.False(pending.FtpOk);
             File.Delete(Assert.Single(Zips(ShareDir)));
 
-            SettingsStore.SaveXfer(t.Db, "ftp", FtpSet("/" + id));
-            reply = FileBackupRunner.ExecuteNow(t.Db, task);
+            SettingsStore.SaveXfer(_root.Db, "ftp", FtpSet("/" + _id));
+            reply = FileBackupRunner.ExecuteNow(_root.Db, task);
 
             Assert.True(reply.StartsWith("执行成功。"), reply);
             Assert.Contains("沿用未传完的包", reply);
             Assert.Equal(Path.GetFileName(local), Path.GetFileName(Assert.Single(Zips(FtpDir))));
             Assert.Empty(Zips(ShareDir));
             Assert.False(File.Exists(local));
-            Assert.Null(FileTaskStore.GetById(t.Db, task).PendingJson);
+            Assert.Null(FileTaskStore.GetById(_root.Db, task).PendingJson);
         }
 
         [Fact]
@@ -128,14 +156,14 @@ namespace NorviZo.Tests
             Old(Path.Combine(FtpDir, "src", "a.txt"), 0);
             Old(Path.Combine(FtpDir, "src", "sub", "b.txt"), 0);
             File.SetLastWriteTimeUtc(Path.Combine(FtpDir, "src", "sub", "b.txt"), when);
-            SettingsStore.SaveXfer(t.Db, "ftp", FtpSet("/"));
+            SettingsStore.SaveXfer(_root.Db, "ftp", FtpSet("/"));
             var temps = Directory.GetDirectories(Path.GetTempPath(), "talnonix-ftp-*").Length;
 
-            var reply = FileBackupRunner.ExecuteNow(t.Db, AddTask("ftp", "/" + id + "/src", false, false, false));
+            var reply = FileBackupRunner.ExecuteNow(_root.Db, AddTask("ftp", "/" + _id + "/src", false, false, false));
 
             Assert.True(reply.StartsWith("执行成功。"), reply);
             Assert.Equal(temps, Directory.GetDirectories(Path.GetTempPath(), "talnonix-ftp-*").Length);
-            var packed = Assert.Single(Zips(t.Bak));
+            var packed = Assert.Single(Zips(_root.Bak));
             using (var zip = new ZipFile(packed))
             {
                 Assert.Equal(2, (int)zip.Count);
@@ -145,8 +173,8 @@ namespace NorviZo.Tests
 
             Old(Path.Combine(ShareDir, "in", "c.txt"), 0);
             var share = AddTask("unc", Unc + @"\in", false, false, false);
-            Assert.StartsWith("执行成功。", FileBackupRunner.ExecuteNow(t.Db, share));
-            using (var zip = new ZipFile(Assert.Single(Zips(t.Bak))))
+            Assert.StartsWith("执行成功。", FileBackupRunner.ExecuteNow(_root.Db, share));
+            using (var zip = new ZipFile(Assert.Single(Zips(_root.Bak))))
                 Assert.NotNull(zip.GetEntry("c.txt"));
         }
 
@@ -157,14 +185,14 @@ namespace NorviZo.Tests
             Directory.CreateDirectory(FtpDir);
 
             UncShare.Test(UncSet("out"));
-            FtpUtil.Test(FtpSet("/" + id));
+            FtpUtil.Test(FtpSet("/" + _id));
             MailUtil.Test(SmtpSet("all"));
 
             Assert.Contains("共享路径不可读", Assert.Throws<DirectoryNotFoundException>(() => UncShare.Test(UncSet("missing"))).Message);
-            var share = new UncSettingsDto { Path = @"\\tmp\no-such-share-" + id + @"\x" };
+            var share = new UncSettingsDto { Path = @"\\tmp\no-such-share-" + _id + @"\x" };
             Assert.Contains("连接共享失败", Assert.Throws<Win32Exception>(() => UncShare.Test(share)).Message);
-            Assert.Contains("530", Assert.Throws<WebException>(() => FtpUtil.Test(FtpSet("/" + id, "wrong"))).Message);
-            Assert.Contains("550", Assert.Throws<WebException>(() => FtpUtil.Test(FtpSet("/" + id + "/missing"))).Message);
+            Assert.Contains("530", Assert.Throws<WebException>(() => FtpUtil.Test(FtpSet("/" + _id, "wrong"))).Message);
+            Assert.Contains("550", Assert.Throws<WebException>(() => FtpUtil.Test(FtpSet("/" + _id + "/missing"))).Message);
             Assert.NotEmpty(Assert.Throws<SmtpException>(() => MailUtil.Test(SmtpSet("all", 2))).Message);
         }
 
@@ -179,8 +207,8 @@ namespace NorviZo.Tests
             }
 
             Assert.Equal(1, UncShare.DeleteOldZips(UncSet("keep"), 7, DateTime.UtcNow));
-            Assert.Equal(1, FtpUtil.DeleteOldZips(FtpSet("/" + id), 7, DateTime.UtcNow));
-            Assert.Equal(0, FtpUtil.DeleteOldZips(FtpSet("/" + id), 0, DateTime.UtcNow));
+            Assert.Equal(1, FtpUtil.DeleteOldZips(FtpSet("/" + _id), 7, DateTime.UtcNow));
+            Assert.Equal(0, FtpUtil.DeleteOldZips(FtpSet("/" + _id), 0, DateTime.UtcNow));
 
             foreach (var dir in new[] { Path.Combine(ShareDir, "keep"), FtpDir })
             {
