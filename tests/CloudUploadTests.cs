@@ -161,6 +161,7 @@ namespace NorviZo.Tests
                 Assert.Contains("云上传失败：七牛云拒绝请求（401）：bad token。", qiniu);
                 Assert.Contains("云上传失败：百度网盘授权刷新失败：Client authentication failed。", Backup(t, "baidu", "b"));
                 Assert.Contains("云上传失败：该云服务商后续开通。", Backup(t, "ctyun", "c"));
+                SaveAccount(t, "tencent", "any-secret");
                 Assert.False(CloudRuntime.Handler.IsReady(t.Db, "tencent"));
             }
         }

@@ -49,7 +49,7 @@ namespace NorviZo.Tests
                     using (var r = new StreamReader(z.GetInputStream(z.GetEntry("sub/b.txt"))))
                         Assert.Equal("beta", r.ReadToEnd());
                 }
-                Assert.Equal(1, LogStore.List(t.Db, "file", 10).Count);
+                Assert.Single(LogStore.List(t.Db, "file", 10));
                 var counts = TaskScheduleStore.GetHomeCounts(t.Db);
                 Assert.Equal(new[] { 1, 1, 1, 0 }, new[] { counts.FileTaskCount, counts.FileExecutedCount, counts.ManualLogCount, counts.AutoLogCount });
                 var task = FileTaskStore.GetById(t.Db, id);
