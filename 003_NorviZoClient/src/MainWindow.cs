@@ -1,3 +1,5 @@
+using System;
+using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
 using NorviZo.Client.Dialogs;
@@ -13,7 +15,8 @@ namespace NorviZo.Client
 {
     /// <summary>
     /// The main window: the settings page, the MSSQL and media task lists with Add and Edit, the
-    /// website login and the modules' status.
+    /// website login and the modules' status. Closing hides it to the tray while CloseToTray is
+    /// saved; minimising and closing are refused while the backup folder is invalid.
     /// </summary>
     public sealed class MainWindow : Window
     {
@@ -21,6 +24,8 @@ namespace NorviZo.Client
         private readonly ListBox _mssql = new ListBox { DisplayMemberPath = "Name", Height = 320 };
         private readonly ListBox _media = new ListBox { DisplayMemberPath = "Name", Height = 320 };
         private readonly TextBlock _account = new TextBlock { VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 8, 0) };
+        private System.Windows.Forms.NotifyIcon _tray;
+        private bool _exiting;
 
         public MainWindow(HostBootstrap boot)
         {
@@ -29,6 +34,7 @@ namespace NorviZo.Client
             Width = 1000;
             Height = 720;
             SetResourceReference(BackgroundProperty, "PageBg");
+            SetResourceReference(ForegroundProperty, "GridText");
 
             var top = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(12) };
             top.Children.Add(_account);
@@ -54,6 +60,69 @@ namespace NorviZo.Client
 
             RefreshAccount();
             RefreshTasks();
+        }
+
+        /// <summary>
+        /// False, after a message that points to the backup storage tab, while the saved backup
+        /// folder is invalid.
+        /// </summary>
+        private bool BakPathValid()
+        {
+            if (AppPaths.HasValidBakPath(SettingsStore.Get(_boot.Db).BakPath)) return true;
+            MessageBox.Show("备份目录无效，不能最小化、退出或关闭。请先在「设置 → 备份存储」选择一个已经存在的文件夹。", AppPaths.ProductDisplayName);
+            return false;
+        }
+
+        protected override void OnStateChanged(EventArgs e)
+        {
+            base.OnStateChanged(e);
+            if (WindowState == WindowState.Minimized && !BakPathValid()) WindowState = WindowState.Normal;
+        }
+
+        /// <summary>
+        /// CloseToTray is read here, so a saved change takes effect at once.
+        /// </summary>
+        protected override void OnClosing(CancelEventArgs e)
+        {
+            base.OnClosing(e);
+            if (_exiting) return;
+            if (!BakPathValid()) { e.Cancel = true; return; }
+            if (!SettingsStore.Get(_boot.Db).CloseToTray) return;
+            e.Cancel = true;
+            Hide();
+            Tray().Visible = true;
+        }
+
+        protected override void OnClosed(EventArgs e)
+        {
+            if (_tray != null) _tray.Dispose();
+            base.OnClosed(e);
+        }
+
+        private System.Windows.Forms.NotifyIcon Tray()
+        {
+            if (_tray != null) return _tray;
+            var menu = new System.Windows.Forms.ContextMenuStrip();
+            menu.Items.Add("打开", null, delegate { OpenFromTray(); });
+            menu.Items.Add("退出", null, delegate
+            {
+                if (!BakPathValid()) return;
+                _exiting = true;
+                Close();
+            });
+            _tray = new System.Windows.Forms.NotifyIcon { Icon = System.Drawing.SystemIcons.Application, Text = AppPaths.ProductDisplayName, ContextMenuStrip = menu };
+            _tray.DoubleClick += delegate { OpenFromTray(); };
+            return _tray;
+        }
+
+        /// <summary>The lock password is asked again each time the window comes back from the tray.</summary>
+        private void OpenFromTray()
+        {
+            if (!App.Unlock(_boot.Db)) return;
+            _tray.Visible = false;
+            Show();
+            WindowState = WindowState.Normal;
+            Activate();
         }
 
         private static UIElement TaskList(ListBox list, System.Action add, System.Action edit)
