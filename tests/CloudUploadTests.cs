@@ -121,7 +121,7 @@ namespace NorviZo.Tests
                 var reply = FileBackupRunner.ExecuteNow(t.Db, id);
 
                 Assert.StartsWith("执行失败。", reply);
-                Assert.Contains("云上传失败：百度网盘分片上传失败", reply);
+                Assert.Contains("云上传失败：百度网盘分片上传失败，下次续传：百度网盘答复为空（HTTP 200）。", reply);
                 Assert.NotNull(FileTaskStore.GetById(t.Db, id).PendingJson);
                 Assert.Single(Directory.GetFiles(AppPaths.BaiduUploadDirectory));
                 var parts = LogStore.List(t.Db, "baidu", 10).Reverse().ToList();

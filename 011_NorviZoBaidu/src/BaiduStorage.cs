@@ -290,7 +290,13 @@ namespace NorviZo.Baidu
             using (response)
             using (var reader = new StreamReader(response.GetResponseStream(), Encoding.UTF8))
             {
-                return JsonUtil.FromJson<Dictionary<string, object>>(reader.ReadToEnd());
+                var text = reader.ReadToEnd();
+                // An empty or non-JSON reply (what a dropped part gives under Mono) fails like a lost connection,
+                // not as a refusal (InvalidOperationException), so an upload's checkpoint stays.
+                if (!text.Trim().StartsWith("{"))
+                    throw new IOException("百度网盘答复" + (text.Trim().Length == 0 ? "为空" : "不是 JSON")
+                        + "（HTTP " + (int)((HttpWebResponse)response).StatusCode + "）。");
+                return JsonUtil.FromJson<Dictionary<string, object>>(text);
             }
         }
 
