@@ -56,10 +56,10 @@ namespace NorviZo.Baidu
             _kbps = maxKbps;
         }
 
-        /// <summary>How many parts go at once, kept within 1 to 2.</summary>
+        /// <summary>How many parts go at once, at least 1.</summary>
         public void SetParallel(int parallel)
         {
-            _parallel = Math.Max(1, Math.Min(2, parallel));
+            _parallel = Math.Max(1, parallel);
         }
 
         public void Upload(string localPath, string remoteKey)
