@@ -83,17 +83,11 @@ internal static class QiniuStandIn
             var page = keys.Take(limit).Select(k => new Dictionary<string, object>
             {
                 { "key", k },
-                { "hash", Hash(File.ReadAllBytes(Path.Combine(folder, k))) },
-                { "fsize", new FileInfo(Path.Combine(folder, k)).Length },
-                { "mimeType", "application/octet-stream" },
-                { "putTime", (File.GetLastWriteTimeUtc(Path.Combine(folder, k)) - Epoch).Ticks },
-                { "type", 0 },
-                { "status", 0 }
+                { "putTime", (File.GetLastWriteTimeUtc(Path.Combine(folder, k)) - Epoch).Ticks }
             }).ToList();
             return new Dictionary<string, object>
             {
                 { "marker", keys.Count > limit ? (string)page.Last()["key"] : "" },
-                { "commonPrefixes", new string[0] },
                 { "items", page }
             };
         }
@@ -112,7 +106,7 @@ internal static class QiniuStandIn
     private static object Upload(HttpListenerRequest request, byte[] body, ref int status)
     {
         var fields = Multipart(request.ContentType, body);
-        if (!fields.ContainsKey("token") || !fields.ContainsKey("file")) return Refuse(ref status, 400, "invalid multipart format");
+        if (!fields.ContainsKey("token") || !fields.ContainsKey("key") || !fields.ContainsKey("file")) return Refuse(ref status, 400, "invalid multipart format");
         var token = Encoding.UTF8.GetString(fields["token"]).Split(':');
         if (token.Length != 3) return Refuse(ref status, 401, "bad token");
         if (token[0] != _accessKey) return Refuse(ref status, 401, "app/accesskey is not found");
@@ -121,12 +115,12 @@ internal static class QiniuStandIn
         var expiredFor = (long)(DateTime.UtcNow - Epoch).TotalSeconds - Convert.ToInt64(policy["deadline"]);
         if (expiredFor > 0) return Refuse(ref status, 401, "token expired " + expiredFor + " seconds ago");
         var scope = Convert.ToString(policy["scope"]).Split(new[] { ':' }, 2);
-        var key = fields.ContainsKey("key") ? Encoding.UTF8.GetString(fields["key"]) : Hash(fields["file"]);
+        var key = Encoding.UTF8.GetString(fields["key"]);
         if (scope.Length == 2 && scope[1] != key) return Refuse(ref status, 403, "key doesn't match with scope");
         var file = Path.Combine(_data, scope[0], key);
         Directory.CreateDirectory(Path.GetDirectoryName(file));
         File.WriteAllBytes(file, fields["file"]);
-        return new Dictionary<string, object> { { "hash", Hash(fields["file"]) }, { "key", key } };
+        return new Dictionary<string, object>();
     }
 
     private static Dictionary<string, byte[]> Multipart(string contentType, byte[] body)
@@ -170,19 +164,6 @@ internal static class QiniuStandIn
             result[Uri.UnescapeDataString(kv[0])] = kv.Length > 1 ? Uri.UnescapeDataString(kv[1].Replace('+', ' ')) : "";
         }
         return result;
-    }
-
-    /// <summary>The object hash (etag): SHA-1 per 4 MB block; one block gives 0x16 + its SHA-1, more give 0x96 + SHA-1 of theirs.</summary>
-    private static string Hash(byte[] data)
-    {
-        const int block = 4 * 1024 * 1024;
-        using (var sha = SHA1.Create())
-        {
-            var sums = Enumerable.Range(0, Math.Max(1, (data.Length + block - 1) / block))
-                .Select(i => sha.ComputeHash(data, i * block, Math.Min(block, data.Length - i * block))).ToList();
-            return UrlSafe(sums.Count == 1 ? new byte[] { 0x16 }.Concat(sums[0]).ToArray()
-                : new byte[] { 0x96 }.Concat(sha.ComputeHash(sums.SelectMany(b => b).ToArray())).ToArray());
-        }
     }
 
     private static string Sign(string data)
