@@ -106,11 +106,7 @@ internal static class BaiduStandIn
             var refresh = Guid.NewGuid().ToString("N");
             AccessTokens.Add(access);
             Grants[refresh] = access;
-            return new Dictionary<string, object>
-            {
-                { "expires_in", 2592000 }, { "refresh_token", refresh }, { "access_token", access },
-                { "session_secret", "" }, { "session_key", "" }, { "scope", "basic netdisk" }
-            };
+            return new Dictionary<string, object> { { "expires_in", 2592000 }, { "refresh_token", refresh }, { "access_token", access } };
         }
 
         if (!AccessTokens.Contains(Get(query, "access_token")))
@@ -124,18 +120,13 @@ internal static class BaiduStandIn
         }
 
         if (path == "/rest/2.0/xpan/nas" && method == "uinfo")
-            return new Dictionary<string, object> { { "errno", 0 }, { "baidu_name", "stand-in" }, { "netdisk_name", "stand-in" }, { "uk", 1 }, { "vip_type", 0 } };
+            return new Dictionary<string, object> { { "errno", 0 } };
         if (path == "/rest/2.0/xpan/file" && method == "precreate")
         {
             if (!Get(form, "path").StartsWith("/apps/")) return Errno(-7, "文件或目录名错误或无权访问");
-            var blocks = new JavaScriptSerializer().Deserialize<string[]>(form["block_list"]);
             var id = "N1-" + Guid.NewGuid().ToString("N");
             Uploads[id] = new Upload { Path = form["path"], Size = long.Parse(form["size"]) };
-            return new Dictionary<string, object>
-            {
-                { "errno", 0 }, { "path", form["path"] }, { "uploadid", id }, { "return_type", 1 },
-                { "block_list", Enumerable.Range(0, blocks.Length).ToArray() }
-            };
+            return new Dictionary<string, object> { { "errno", 0 }, { "uploadid", id } };
         }
         if (path == "/rest/2.0/pcs/superfile2" && method == "upload")
         {
@@ -156,7 +147,7 @@ internal static class BaiduStandIn
             var partFile = Path.Combine(_data, ".parts", id, part.ToString());
             Directory.CreateDirectory(Path.GetDirectoryName(partFile));
             File.WriteAllBytes(partFile, data);
-            return new Dictionary<string, object> { { "md5", Md5(data) }, { "request_id", DateTime.UtcNow.Ticks } };
+            return new Dictionary<string, object>();
         }
         if (path == "/rest/2.0/xpan/file" && method == "create")
         {
@@ -175,12 +166,7 @@ internal static class BaiduStandIn
                 foreach (var p in parts) output.Write(File.ReadAllBytes(p), 0, (int)new FileInfo(p).Length);
             Directory.Delete(folder, true);
             Uploads.Remove(form["uploadid"]);
-            var now = (long)(DateTime.UtcNow - Epoch).TotalSeconds;
-            return new Dictionary<string, object>
-            {
-                { "errno", 0 }, { "fs_id", now }, { "path", upload.Path }, { "size", upload.Size },
-                { "ctime", now }, { "mtime", now }, { "isdir", 0 }, { "category", 6 }
-            };
+            return new Dictionary<string, object> { { "errno", 0 } };
         }
         if (path == "/rest/2.0/xpan/multimedia" && method == "listall")
         {
@@ -195,27 +181,21 @@ internal static class BaiduStandIn
                 { "list", all.Skip(start).Take(limit).Select(e => new Dictionary<string, object>
                     {
                         { "path", "/" + e.Substring(_data.Length).Replace(Path.DirectorySeparatorChar, '/').TrimStart('/') },
-                        { "server_filename", Path.GetFileName(e) },
                         { "isdir", Directory.Exists(e) ? 1 : 0 },
-                        { "size", File.Exists(e) ? new FileInfo(e).Length : 0 },
-                        { "server_mtime", (long)(File.GetLastWriteTimeUtc(e) - Epoch).TotalSeconds },
-                        { "server_ctime", (long)(File.GetLastWriteTimeUtc(e) - Epoch).TotalSeconds }
+                        { "server_mtime", (long)(File.GetLastWriteTimeUtc(e) - Epoch).TotalSeconds }
                     }).ToList() }
             };
         }
         if (path == "/rest/2.0/xpan/file" && method == "filemanager" && Get(query, "opera") == "delete")
         {
-            var info = new List<object>();
+            var failed = false;
             foreach (var item in new JavaScriptSerializer().Deserialize<string[]>(Get(form, "filelist", "[]")))
             {
                 var local = Local(item);
-                var found = File.Exists(local) || Directory.Exists(local);
                 if (File.Exists(local)) File.Delete(local);
-                else if (Directory.Exists(local)) Directory.Delete(local, true);
-                info.Add(new Dictionary<string, object> { { "errno", found ? 0 : -9 }, { "path", item } });
+                else failed = true;
             }
-            var failed = info.Cast<Dictionary<string, object>>().Any(i => (int)i["errno"] != 0);
-            return new Dictionary<string, object> { { "errno", failed ? 12 : 0 }, { "errmsg", failed ? "批量处理错误" : "" }, { "info", info }, { "taskid", 0 } };
+            return new Dictionary<string, object> { { "errno", failed ? 12 : 0 }, { "errmsg", failed ? "批量处理错误" : "" } };
         }
         return Errno(3, "不支持此接口");
     }
@@ -228,7 +208,7 @@ internal static class BaiduStandIn
 
     private static Dictionary<string, object> Errno(int errno, string message)
     {
-        return new Dictionary<string, object> { { "errno", errno }, { "errmsg", message }, { "request_id", DateTime.UtcNow.Ticks } };
+        return new Dictionary<string, object> { { "errno", errno }, { "errmsg", message } };
     }
 
     private static string Local(string remotePath)
