@@ -132,7 +132,7 @@ namespace NorviZo.Baidu
             {
                 // After a lost connection the checkpoint stays, so the next run of the unchanged file sends only
                 // the missing parts; a part the service refused drops it, so the next run starts a new upload.
-                if (failure is InvalidOperationException) BaiduUploadCheckpoint.Delete(AppPaths.DataDirectory, localPath);
+                if (failure is InvalidOperationException && !(failure is WebException)) BaiduUploadCheckpoint.Delete(AppPaths.DataDirectory, localPath);
                 throw new InvalidOperationException("百度网盘分片上传失败，下次续传：" + failure.Message);
             }
 
