@@ -156,6 +156,8 @@ namespace NorviZo.Tests
             Old(Path.Combine(FtpDir, "src", "a.txt"), 0);
             Old(Path.Combine(FtpDir, "src", "sub", "b.txt"), 0);
             File.SetLastWriteTimeUtc(Path.Combine(FtpDir, "src", "sub", "b.txt"), when);
+            Old(Path.Combine(FtpDir, "src", "c#1.txt"), 0);
+            Old(Path.Combine(FtpDir, "src", "d%41.txt"), 0);
             SettingsStore.SaveXfer(_root.Db, "ftp", FtpSet("/"));
             var temps = Directory.GetDirectories(Path.GetTempPath(), "talnonix-ftp-*").Length;
 
@@ -166,7 +168,9 @@ namespace NorviZo.Tests
             var packed = Assert.Single(Zips(_root.Bak));
             using (var zip = new ZipFile(packed))
             {
-                Assert.Equal(2, (int)zip.Count);
+                Assert.Equal(4, (int)zip.Count);
+                Assert.NotNull(zip.GetEntry("c#1.txt"));
+                Assert.NotNull(zip.GetEntry("d%41.txt"));
                 Assert.Equal(when, zip.GetEntry("sub/b.txt").DateTime.ToUniversalTime());
             }
             File.Delete(packed);

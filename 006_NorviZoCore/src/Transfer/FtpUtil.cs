@@ -122,7 +122,12 @@ namespace NorviZo.Core.Transfer
             var request = Create(settings, remote, "MDTM");
             using (var response = (FtpWebResponse)request.GetResponse())
             {
-                return response.LastModified;
+                // Read as UTC from the reply itself; a missing or unreadable time throws, so the
+                // zip is kept.
+                DateTime utc;
+                if (!FtpMdtm.TryParseUtc(response.StatusDescription, out utc))
+                    throw new WebException("FTP 服务器没有给出修改时间：" + remote);
+                return utc;
             }
         }
 
@@ -289,9 +294,11 @@ namespace NorviZo.Core.Transfer
             var path = remotePath ?? "";
             if (!path.StartsWith("/", StringComparison.Ordinal))
                 path = "/" + path;
-            // The host and path are concatenated without escaping, so special characters in names
-            // reach the URI parser as given.
-            return new Uri("ftp://" + settings.Host + ":" + port + path);
+            // Each path segment is escaped, so a '#', '%' or '?' in a name stays part of the path.
+            var segments = path.Split('/');
+            for (int i = 0; i < segments.Length; i++)
+                segments[i] = Uri.EscapeDataString(segments[i]);
+            return new Uri("ftp://" + settings.Host + ":" + port + string.Join("/", segments));
         }
 
         private static string CombineRemote(string dir, string name)
