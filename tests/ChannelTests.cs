@@ -126,12 +126,14 @@ namespace NorviZo.Tests
             var src = _root.MakeSource("src", "a.txt", "alpha");
             SettingsStore.SaveXfer(_root.Db, "unc", UncSet("out"));
             SettingsStore.SaveXfer(_root.Db, "ftp", FtpSet("/" + _id, "wrong"));
+            SettingsStore.SaveXfer(_root.Db, "smtp", SmtpSet("fail"));
             var task = AddTask("local", src, true, true, true);
 
             var reply = FileBackupRunner.ExecuteNow(_root.Db, task);
 
             Assert.StartsWith("执行失败。", reply);
             Assert.Contains("FTP 失败", reply);
+            Assert.Equal(1, Mails());
             var local = Assert.Single(Zips(_root.Bak));
             var pending = PendingBackup.Parse(FileTaskStore.GetById(_root.Db, task).PendingJson).Items[0];
             Assert.True(pending.NetworkOk);

@@ -51,6 +51,7 @@ namespace NorviZo.Mssql
             DateTime now = DateTime.UtcNow;
             var log = new StringBuilder();
             bool ok = false;
+            bool distFailed = false;
             var zips = new List<string>();
 
             try
@@ -215,8 +216,11 @@ namespace NorviZo.Mssql
                     }
                 }
 
+                // Finish mails a failed delivery itself, so the catch below does not mail it again;
+                // the log already holds the details.
+                distFailed = !allSent;
                 if (!DistChannel.Finish(db, task.DoEmail, task.DoDeleteNow, task.Name, zips, allSent, log))
-                    throw new InvalidOperationException(log.ToString());
+                    throw new InvalidOperationException("已启用的网络/FTP/云/邮件未全部成功。");
 
                 // The record is cleared only after delivery and the final step succeed; on failure
                 // it stays for the next run to resume.
@@ -229,7 +233,7 @@ namespace NorviZo.Mssql
                 log.Append(" 失败：").Append(ex.Message);
                 // Failure mail errors are ignored so they cannot hide the backup error in the log.
                 var smtpErr = SettingsStore.GetXfer<SmtpSettingsDto>(db, "smtp");
-                if (MailUtil.ShouldSend(smtpErr, task.DoEmail, false))
+                if (!distFailed && MailUtil.ShouldSend(smtpErr, task.DoEmail, false))
                 {
                     try { MailUtil.SendResult(SettingsStore.GetXfer<SmtpSettingsDto>(db, "smtp"), task.Name, false, log.ToString()); } catch { }
                 }

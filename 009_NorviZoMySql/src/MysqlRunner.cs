@@ -53,6 +53,7 @@ namespace NorviZo.MySql
             DateTime now = DateTime.UtcNow;
             var notes = new StringBuilder();
             bool ok = false;
+            bool distFailed = false;
             var zips = new List<string>();
 
             try
@@ -212,10 +213,13 @@ namespace NorviZo.MySql
                     }
                 }
 
+                // Finish mails a failed delivery itself, so the catch below does not mail it again;
+                // the notes already hold the details.
+                distFailed = !allSent;
                 if (!DistChannel.Finish(db, task.DoEmail, task.DoDeleteNow, task.Name, zips,
                                         allSent, notes))
                 {
-                    throw new InvalidOperationException(notes.ToString());
+                    throw new InvalidOperationException("已启用的网络/FTP/云/邮件未全部成功。");
                 }
                 // Cleared only after Finish succeeds; on any exception the pending record stays
                 // for the next run.
@@ -226,7 +230,7 @@ namespace NorviZo.MySql
             catch (Exception ex)
             {
                 notes.Append(" 失败：").Append(ex.Message);
-                if (MailUtil.ShouldSend(SettingsStore.GetXfer<SmtpSettingsDto>(db, "smtp"),
+                if (!distFailed && MailUtil.ShouldSend(SettingsStore.GetXfer<SmtpSettingsDto>(db, "smtp"),
                         task.DoEmail, false))
                 {
                     try

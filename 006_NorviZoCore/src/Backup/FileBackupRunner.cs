@@ -56,6 +56,7 @@ namespace NorviZo.Core.Backup
             var startUtc = DateTime.UtcNow;
             var log = new StringBuilder();
             var ok = false;
+            var distFailed = false;
             var zipPath = (string)null;
             var tempRoot = (string)null;
             try
@@ -209,11 +210,13 @@ namespace NorviZo.Core.Backup
                 }
 
                 // Finish receives uploadOk and decides on mail and immediate deletion; a false
-                // return fails the whole run with the log text as message.
+                // return fails the whole run, whose details the log already holds. Finish mails a
+                // failed upload itself, so the catch below does not mail it again.
+                distFailed = !uploadOk;
                 if (!DistChannel.Finish(db, task.DoEmail, task.DoDeleteNow, task.Name,
                     new System.Collections.Generic.List<string> { zipPath }, uploadOk, log))
                 {
-                    throw new InvalidOperationException(log.ToString());
+                    throw new InvalidOperationException("已启用的网络/FTP/云/邮件未全部成功。");
                 }
 
                 if (!string.IsNullOrEmpty(task.PostProgram) && File.Exists(task.PostProgram))
@@ -233,7 +236,7 @@ namespace NorviZo.Core.Backup
                 log.Append(" 失败：").Append(exception.Message);
                 // The smtp settings are read afresh here because the try block may have failed
                 // before any settings were loaded.
-                if (NorviZo.Core.Transfer.MailUtil.ShouldSend(NorviZo.Core.Store.SettingsStore.GetXfer<NorviZo.Contracts.Dto.SmtpSettingsDto>(db, "smtp"), task.DoEmail, false))
+                if (!distFailed && NorviZo.Core.Transfer.MailUtil.ShouldSend(NorviZo.Core.Store.SettingsStore.GetXfer<NorviZo.Contracts.Dto.SmtpSettingsDto>(db, "smtp"), task.DoEmail, false))
                 {
                     try
                     {
