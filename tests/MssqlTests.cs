@@ -129,6 +129,9 @@ namespace NorviZo.Tests
                 Assert.Contains("existing 'Hr' database", taken.Message);
                 Assert.Equal("已恢复到库「Hr」。", MssqlRestore.Restore(s.Instance, zip, null, "Hr", true));
                 Assert.Equal(mdf, File.ReadAllText(Path.Combine(s.Server.DataDir, "Hr.mdf")));
+                Directory.CreateDirectory(Path.Combine(s.Server.DataDir, "Ops_1.ldf"));
+                Assert.Throws<SqlException>(() => MssqlRestore.Restore(s.Instance, zip, null, "Ops", true));
+                Assert.DoesNotContain("Ops", s.Server.SingleUser);
                 var bad = Path.Combine(s.T.Root, "bad.bak");
                 File.WriteAllText(bad, "not a backup");
                 var unreadable = Assert.Throws<SqlException>(() => MssqlRestore.Restore(s.Instance, bad, null, null, false));

@@ -206,17 +206,24 @@ namespace NorviZo.Mssql
                     if (replaceExisting) with = "REPLACE, " + with;
                     cmd.CommandText = "RESTORE DATABASE " + QuoteName(targetDb) + " FROM DISK = N'" +
                                       bakFile.Replace("'", "''") + "' WITH " + with;
-                    cmd.ExecuteNonQuery();
-                    if (replaceExisting)
+                    try
                     {
-                        // A failure here is swallowed because the restore itself already
-                        // succeeded.
-                        try
+                        cmd.ExecuteNonQuery();
+                    }
+                    finally
+                    {
+                        if (replaceExisting)
                         {
-                            cmd.CommandText = "ALTER DATABASE " + QuoteName(targetDb) + " SET MULTI_USER";
-                            cmd.ExecuteNonQuery();
+                            // Runs whether or not the restore succeeded, so a failed restore does not
+                            // leave the database single-user; a failure here is swallowed so it does
+                            // not hide the restore's own outcome.
+                            try
+                            {
+                                cmd.CommandText = "ALTER DATABASE " + QuoteName(targetDb) + " SET MULTI_USER";
+                                cmd.ExecuteNonQuery();
+                            }
+                            catch (SqlException) { }
                         }
-                        catch (SqlException) { }
                     }
                 }
             }

@@ -39,6 +39,9 @@ namespace Stubs.Mssql
 
         public string DataDir { get; private set; }
 
+        /// <summary>Databases that ALTER DATABASE ... SET SINGLE_USER left in single-user mode.</summary>
+        public readonly HashSet<string> SingleUser = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+
         public int Port { get { return ((IPEndPoint)listener.LocalEndpoint).Port; } }
 
         /// <summary>mono MssqlStub.exe port dataDir user password [database ...]: runs until killed.</summary>
@@ -317,6 +320,7 @@ namespace Stubs.Mssql
                 if (!Exists(db))
                     throw new StubError(5011, "User does not have permission to alter database '" + db +
                         "', the database does not exist, or the database is not in a state that allows access checks.", "ALTER DATABASE");
+                if (m.Groups[2].Value.Equals("MULTI_USER", StringComparison.OrdinalIgnoreCase)) SingleUser.Remove(db); else SingleUser.Add(db);
                 return -1;
             }
             if (Is(sql, "RESTORE DATABASE " + Name + " FROM DISK = " + Str + " WITH (REPLACE, )?RECOVERY((?:, MOVE " + Str + " TO " + Str + ")*)", out m))
@@ -404,11 +408,6 @@ namespace Stubs.Mssql
                 if (!files.Any(f => string.Equals(f.Logical, logical, StringComparison.OrdinalIgnoreCase)))
                     throw new StubError(3234, "Logical file '" + logical + "' is not part of database '" + target +
                         "'. Use RESTORE FILELISTONLY to list the logical file names.", label);
-            if (old != null)
-            {
-                foreach (var f in ReadCatalog(old)) File.Delete(f.Physical);
-                File.Delete(old);
-            }
             var made = new List<DbFile>();
             foreach (var f in files)
             {
@@ -416,6 +415,13 @@ namespace Stubs.Mssql
                 if (!moves.TryGetValue(f.Logical, out to)) to = f.Physical;
                 File.WriteAllBytes(to, f.Data);
                 made.Add(new DbFile(f.Type, f.Logical, to, null));
+            }
+            // A restore that fails while writing leaves the old database listed.
+            if (old != null)
+            {
+                foreach (var f in ReadCatalog(old))
+                    if (!made.Any(n => n.Physical == f.Physical)) File.Delete(f.Physical);
+                File.Delete(old);
             }
             WriteCatalog(target, made);
         }
