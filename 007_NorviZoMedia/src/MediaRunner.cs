@@ -47,7 +47,7 @@ namespace NorviZo.Media {
             if (record == null) return "登记介质已不存在。";
             LiveDiskDto live = ResolveLive(record);
             if (live == null) return "盘未接入，无法立即执行。";
-            RunCopy(db, task, record, live, now, "manual");
+            if (!RunCopy(db, task, record, live, now, "manual")) return "该介质正在复制，请稍后再试。";
             LogEntryDto last = LogStore.LatestForTask(db, "media", task.Name);
             if (last == null) return "已提交，但没有写到日志。请到「日志 → 离线介质」查看。";
             string head = last.Result == "ok" ? "执行成功。" : "执行失败。";
@@ -282,13 +282,13 @@ namespace NorviZo.Media {
 
         /// <summary>
         /// Only one copy runs per disk at a time, keyed by serial number and disk signature; a
-        /// second caller for the same disk returns at once without logging or marking a result. The
-        /// key is always released in the finally block, even when packing or copying throws.
+        /// second caller for the same disk returns false at once without logging or marking a result.
+        /// The key is always released in the finally block, even when packing or copying throws.
         /// </summary>
-        private static void RunCopy(SqliteDb db, MediaTaskDto task, MediaRecordDto record, LiveDiskDto live, DateTime nowUtc, string mode) {
+        private static bool RunCopy(SqliteDb db, MediaTaskDto task, MediaRecordDto record, LiveDiskDto live, DateTime nowUtc, string mode) {
             string key = record.SerialNumber + "|" + record.DiskSignature;
             lock (Gate) {
-                if (Busy.Contains(key)) return;
+                if (Busy.Contains(key)) return false;
                 Busy.Add(key);
             }
             StringBuilder log = new StringBuilder();
@@ -426,6 +426,7 @@ namespace NorviZo.Media {
             } finally {
                 lock (Gate) Busy.Remove(key);
             }
+            return true;
         }
 
         /// <summary>

@@ -308,7 +308,7 @@ public sealed class LiveDiskDto
     public string StatusText =>
         IsSystem ? "系统盘"
         : !string.IsNullOrEmpty(DriveLetter) ? $"已挂载 {DriveLetter}"
-        : Online ? "离线" : "已隔离/离线";
+        : Online ? "在线" : "已隔离/离线";
 }
 
 public sealed class MssqlInstanceDto
