@@ -164,6 +164,10 @@ namespace NorviZo.Tests
             Assert.Equal(2, late.Replace.Length);
             snap.ZipLevel = 9;
             Assert.Empty(PendingBackup.DecideDatabase(record, snap, now, p => true).Keep);
+
+            // A name differing from another only in case is its own database, with its own item.
+            PendingBackup.Upsert(record, new PendingItem { Key = "A", ZipPath = "/x/A.zip" });
+            Assert.Equal(3, record.Items.Length);
         }
 
         [Fact]

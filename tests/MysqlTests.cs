@@ -13,7 +13,7 @@ namespace NorviZo.Tests
     /// <summary>MySQL jobs against the MariaDB that stubs/mysql/start.sh runs on 127.0.0.1:3306.</summary>
     public class MysqlTests
     {
-        private static MysqlInstanceDto AddInstance(TestRoot t, string password)
+        private static MysqlInstanceDto AddInstance(TestRoot t, string password, string user = "norvizo")
         {
             // The install folder holds the client programs, as MysqlConnect expects; here the stand-ins built into bin/.
             foreach (var exe in new[] { "mysqldump.exe", "mysql.exe" })
@@ -26,21 +26,21 @@ namespace NorviZo.Tests
                 Name = "local",
                 Server = "127.0.0.1",
                 Port = 3306,
-                Username = "norvizo",
+                Username = user,
                 TimeoutSeconds = 10,
                 Enabled = true
             }, password);
             return MysqlInstanceStore.GetById(t.Db, id);
         }
 
-        private static long AddTask(TestRoot t, MysqlInstanceDto instance, string selected, DateTime next)
+        private static long AddTask(TestRoot t, MysqlInstanceDto instance, string selected, DateTime next, string scope = "selected")
         {
             return MysqlTaskStore.Insert(t.Db, new MysqlTaskDto
             {
                 Name = "shop-dbs",
                 InstanceId = instance.Id,
                 Enabled = true,
-                DbScope = "selected",
+                DbScope = scope,
                 SelectedDbs = selected,
                 CycleKind = "day",
                 CycleInterval = 1,
@@ -71,10 +71,10 @@ namespace NorviZo.Tests
             return list;
         }
 
-        /// <summary>Makes a database with a table holding the given item, returning its unique name.</summary>
-        private static string MakeDb(MysqlInstanceDto instance, string item)
+        /// <summary>Makes a database with a table holding the given item, returning its name (unique unless given).</summary>
+        private static string MakeDb(MysqlInstanceDto instance, string item, string name = null)
         {
-            var name = "nz_" + Guid.NewGuid().ToString("N").Substring(0, 10);
+            name = name ?? "nz_" + Guid.NewGuid().ToString("N").Substring(0, 10);
             Sql(instance, "CREATE DATABASE `" + name + "`; CREATE TABLE `" + name + "`.goods (id INT PRIMARY KEY, item VARCHAR(40));" +
                           "INSERT INTO `" + name + "`.goods VALUES (1, '" + item + "');");
             return name;
@@ -122,10 +122,17 @@ namespace NorviZo.Tests
                     Assert.Equal(1, task.RunCount);
                     Assert.True(task.NextRunUtc > DateTime.UtcNow.AddHours(23));
                     Assert.Null(task.PendingJson);
+                    Assert.Contains(TaskScheduleStore.GetUpcoming(t.Db, 5), i => i.Kind == "mysql" && i.Id == id);
+
+                    // A name differing only in case is its own database, dumped into its own zip.
+                    MakeDb(inst, "coconut", a.ToUpperInvariant());
+                    var all = MysqlRunner.ExecuteNow(t.Db, AddTask(t, inst, "", DateTime.UtcNow.AddHours(1), "all"));
+                    Assert.Contains(" " + a + "→", all);
+                    Assert.Contains(" " + a.ToUpperInvariant() + "→", all);
                 }
                 finally
                 {
-                    Drop(inst, a, b);
+                    Drop(inst, a, b, a.ToUpperInvariant());
                 }
             }
         }
@@ -200,10 +207,15 @@ namespace NorviZo.Tests
                     var dbs = MysqlConnect.ListUserDatabases(inst);
                     Assert.Contains(name, dbs);
                     Assert.DoesNotContain(dbs, d => MysqlConnect.SystemNames.Contains(d.ToLowerInvariant()));
+
+                    // An account with rights on its own database alone still connects.
+                    Sql(inst, "CREATE USER 'nz_own'@'127.0.0.1' IDENTIFIED BY 'own-pw'; GRANT ALL ON `" + name + "`.* TO 'nz_own'@'127.0.0.1'");
+                    Assert.StartsWith("连接成功。", MysqlConnect.Test(AddInstance(t, "own-pw", "nz_own")));
                 }
                 finally
                 {
                     Drop(inst, name);
+                    Sql(inst, "DROP USER IF EXISTS 'nz_own'@'127.0.0.1'");
                 }
             }
         }

@@ -256,7 +256,7 @@ namespace NorviZo.Mssql
             {
                 var it = record.Items[i];
                 // Matched case-insensitively, as SQL Server names usually are.
-                if (it != null && string.Equals(it.Key ?? "", dbName ?? "", StringComparison.OrdinalIgnoreCase))
+                if (it != null && string.Equals(it.Key ?? "", dbName ?? "", StringComparison.Ordinal))
                     return it;
             }
             return null;

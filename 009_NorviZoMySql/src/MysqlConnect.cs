@@ -50,7 +50,6 @@ namespace NorviZo.MySql
                 Port = (uint)(instance == null || instance.Port <= 0 ? 3306 : instance.Port),
                 UserID = instance == null ? "" : (instance.Username ?? ""),
                 Password = passwordPlain ?? "",
-                Database = "mysql",
                 ConnectionTimeout = (uint)(instance == null || instance.TimeoutSeconds <= 0
                     ? 30 : instance.TimeoutSeconds),
             };

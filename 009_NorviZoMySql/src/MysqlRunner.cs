@@ -257,7 +257,7 @@ namespace NorviZo.MySql
             for (int i = 0; i < record.Items.Length; i++)
             {
                 PendingItem it = record.Items[i];
-                if (it != null && string.Equals(it.Key ?? "", dbName ?? "", StringComparison.OrdinalIgnoreCase)) return it;
+                if (it != null && string.Equals(it.Key ?? "", dbName ?? "", StringComparison.Ordinal)) return it;
             }
             return null;
         }

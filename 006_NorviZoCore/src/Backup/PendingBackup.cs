@@ -199,7 +199,7 @@ namespace NorviZo.Core.Backup
             var items = record.Items ?? new PendingItem[0];
             for (var i = 0; i < items.Length; i++)
             {
-                if (!string.Equals(items[i].Key ?? "", item.Key ?? "", System.StringComparison.OrdinalIgnoreCase)) { list.Add(items[i]); }
+                if (!string.Equals(items[i].Key ?? "", item.Key ?? "", System.StringComparison.Ordinal)) { list.Add(items[i]); }
             }
             list.Add(item);
             record.Items = list.ToArray();

@@ -21,6 +21,8 @@ SELECT 'file' AS kind, id, name, enabled, next_run_utc FROM file_tasks WHERE ena
 UNION ALL
 SELECT 'mssql' AS kind, id, name, enabled, next_run_utc FROM mssql_tasks WHERE enabled = 1
 UNION ALL
+SELECT 'mysql' AS kind, id, name, enabled, next_run_utc FROM mysql_tasks WHERE enabled = 1
+UNION ALL
 SELECT 'media' AS kind, id, name, enabled, next_run_utc FROM media_tasks WHERE enabled = 1
 ) t
 ORDER BY CASE WHEN next_run_utc IS NULL THEN 1 ELSE 0 END, next_run_utc
