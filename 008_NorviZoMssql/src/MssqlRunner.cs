@@ -255,7 +255,7 @@ namespace NorviZo.Mssql
             for (int i = 0; i < record.Items.Length; i++)
             {
                 var it = record.Items[i];
-                // Matched case-insensitively, as SQL Server names usually are.
+                // Matched exactly, since a case-sensitive server can hold names that differ only in case.
                 if (it != null && string.Equals(it.Key ?? "", dbName ?? "", StringComparison.Ordinal))
                     return it;
             }
